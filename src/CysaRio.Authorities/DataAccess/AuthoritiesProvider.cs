@@ -131,7 +131,10 @@ namespace CysaRio.Authorities.DataAccess
                 .AppendLine("IF @DepartmentId > 0")
                 .AppendLine("SELECT @LocationId = AuthorityLocationId FROM AuthorityDepartments WHERE AuthorityDepartmentId = @DepartmentId;")
                 .AppendLine()
-                .AppendLine("select @roleId as 'RoleId', @departmentId as 'DepartmentId', @locationId as 'LocationId';")
+                .AppendLine("select @roleId as 'RoleId', @departmentId as 'DepartmentId', @locationId as 'LocationId',")
+                .AppendLine("(SELECT LocationName FROM AuthorityLocations WHERE AuthorityLocationId = @LocationId) as 'LocationName',")
+                .AppendLine("(SELECT DepartmentName FROM AuthorityDepartments WHERE AuthorityDepartmentId = @DepartmentId) as 'DepartmentName',")
+                .AppendLine("(SELECT RoleName FROM AuthorityRoles WHERE AuthorityRoleId = @RoleId) as 'RoleName';")
                 .AppendLine("");
 
             using (var cmd = NewQuery(sql.ToString()))
