@@ -56,6 +56,7 @@ namespace CysaRio.Stubs.SqlServer
 
         private void Serve(TcpClient client)
         {
+            client.NoDelay = true;
             using (client)
             using (var stream = client.GetStream())
             {
