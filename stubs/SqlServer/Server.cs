@@ -137,22 +137,12 @@ namespace CysaRio.Stubs.SqlServer
                 r.ReadByte();
                 return r.ReadByte() == 0 ? DBNull.Value : (object)r.ReadInt32();
             }
-            if (type != 0xE7)
-                throw new NotSupportedException(string.Format("Parameter type 0x{0:X2} is not supported", type));
+            if (type != 0xE7 || r.ReadUInt16() == 0xFFFF)
+                throw new NotSupportedException(string.Format("Parameter type 0x{0:X2} of this size is not supported", type));
 
-            var max = r.ReadUInt16();
             r.ReadBytes(5);
-            if (max != 0xFFFF)
-            {
-                var length = r.ReadUInt16();
-                return length == 0xFFFF ? DBNull.Value : (object)Encoding.Unicode.GetString(r.ReadBytes(length));
-            }
-            if (r.ReadUInt64() == ulong.MaxValue)
-                return DBNull.Value;
-            var text = new MemoryStream();
-            for (var chunk = r.ReadUInt32(); chunk > 0; chunk = r.ReadUInt32())
-                text.Write(r.ReadBytes((int)chunk), 0, (int)chunk);
-            return Encoding.Unicode.GetString(text.ToArray());
+            var length = r.ReadUInt16();
+            return length == 0xFFFF ? DBNull.Value : (object)Encoding.Unicode.GetString(r.ReadBytes(length));
         }
 
         private void Execute(string batch, Dictionary<string, object> vars, BinaryWriter w)
