@@ -137,6 +137,10 @@ namespace CysaRio.Authorities.Tests
 
             Assert.Equal(Name, Persistence.GetLocationNameFromProfile(LocationProfile));
             Assert.Null(Persistence.GetDepartmentNameFromProfile(LocationProfile));
+            Assert.Null(Persistence.GetRoleNameFromProfile(int.MaxValue));
+            Assert.Equal(0, Persistence.GetRoleIdFromProfile(int.MaxValue));
+            Assert.Equal(0, Persistence.GetDepartmentIdFromProfile(int.MaxValue));
+            Assert.Equal(0, Persistence.GetLocationIdFromProfile(int.MaxValue));
         }
 
         [Fact]

@@ -421,7 +421,7 @@ namespace CysaRio.Authorities.Persistence
         {
             var cachedInfo = cache.FromCache<DataRow>(string.Format("profileInformation_{0}", profileId));
             if (cachedInfo != null)
-                return cachedInfo.Field<int>("LocationId");
+                return cachedInfo.IsNullOrMissing("LocationId") ? 0 : cachedInfo.Field<int>("LocationId");
 
             var result = 0;
             using (Layer.NewConnection())
@@ -515,7 +515,7 @@ namespace CysaRio.Authorities.Persistence
         {
             var cachedInfo = cache.FromCache<DataRow>(string.Format("profileInformation_{0}", profileId));
             if (cachedInfo != null)
-                return cachedInfo.Field<int>("DepartmentId");
+                return cachedInfo.IsNullOrMissing("DepartmentId") ? 0 : cachedInfo.Field<int>("DepartmentId");
 
             var result = 0;
             using (Layer.NewConnection())
@@ -536,7 +536,7 @@ namespace CysaRio.Authorities.Persistence
         {
             var cachedInfo = cache.FromCache<DataRow>(string.Format("profileInformation_{0}", profileId));
             if (cachedInfo != null)
-                return cachedInfo.Field<int>("RoleId");
+                return cachedInfo.IsNullOrMissing("RoleId") ? 0 : cachedInfo.Field<int>("RoleId");
 
             var result = 0;
             using (Layer.NewConnection())

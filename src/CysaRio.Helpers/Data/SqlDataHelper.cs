@@ -33,7 +33,7 @@ namespace CysaRio.Helpers.Data
         protected T ExecuteScalar<T>(SqlCommand cmd)
         {
             var result = ExecuteScalar(cmd);
-            return result == null || result == DBNull.Value ? default(T) : (T)Convert.ChangeType(result, typeof(T));
+            return result == null || result == DBNull.Value ? default(T) : (T)Convert.ChangeType(result, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
         }
 
         protected int ExecuteNonQuery(SqlCommand cmd)
