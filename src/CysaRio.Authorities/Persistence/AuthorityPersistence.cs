@@ -397,9 +397,9 @@ namespace CysaRio.Authorities.Persistence
             using (Layer.NewConnection())
             {
                 var profileIds = Layer.GetChildDepartmentProfileIds(locationId);
-                var agic = GetProfileIdsFromTable(profileIds);
-                if (agic != null)
-                    children.AddRange(agic);
+                var childProfileIds = GetProfileIdsFromTable(profileIds);
+                if (childProfileIds != null)
+                    children.AddRange(childProfileIds);
 
             }
         }
@@ -410,9 +410,9 @@ namespace CysaRio.Authorities.Persistence
             using (Layer.NewConnection())
             {
                 var profileIds = Layer.GetChildRoleProfileIds(departmentId);
-                var src = GetProfileIdsFromTable(profileIds);
-                if (src != null)
-                    children.AddRange(src);
+                var childProfileIds = GetProfileIdsFromTable(profileIds);
+                if (childProfileIds != null)
+                    children.AddRange(childProfileIds);
 
             }
         }
