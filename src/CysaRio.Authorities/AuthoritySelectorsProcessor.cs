@@ -8,8 +8,8 @@ namespace CysaRio.Authorities.Processors
 	{
 		public List<AuthorityLocation> GetLocations()
 		{
-			var e = new AuthorityPersistence();
-			return e.GetLocations();
+			var persistence = new AuthorityPersistence();
+			return persistence.GetLocations();
 		}
 
 		public List<AuthorityDepartment> GetDepartments(int locationId)
@@ -20,14 +20,14 @@ namespace CysaRio.Authorities.Processors
 
 		public List<AuthorityGroup> GetAuthorityGroups()
 		{
-			var e = new AuthorityPersistence();
-			return e.GetAuthorities();
+			var persistence = new AuthorityPersistence();
+			return persistence.GetAuthorities();
 		}
 
 		public int GetProfileId(int locationId, int departmentId, int roleId)
 		{
-			var e = new AuthorityPersistence();
-			return e.GetProfileId(locationId, departmentId, roleId);
+			var persistence = new AuthorityPersistence();
+			return persistence.GetProfileId(locationId, departmentId, roleId);
 		}
 
 		public List<AuthorityRole> GetRoles(int departmentId)
