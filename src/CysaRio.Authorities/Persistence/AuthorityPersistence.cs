@@ -184,10 +184,8 @@ namespace CysaRio.Authorities.Persistence
 
         public int? CheckDepartmentExists(int locationId, string name)
         {
-            int? result;
             using (Layer.NewConnection())
-                result = Layer.GetDepartmentId(locationId, name);
-            return result;
+                return Layer.GetDepartmentId(locationId, name);
         }
 
         internal int? CheckRoleExists(int departmentId, string name)
